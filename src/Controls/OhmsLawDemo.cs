@@ -38,7 +38,7 @@ public sealed class OhmsLawDemo : DemoBase
         _electron.Checked += (_, _) => Update(); _electron.Unchecked += (_, _) => Update();
         Controls.Children.Add(_electron);
 
-        FigureRenderer.BatteryV(_canvas, L, T, B);
+        FigureRenderer.BatteryV(_canvas, L, T, B, "V");
         FigureRenderer.Ln(_canvas, L, T, Rt, T);
         FigureRenderer.Ln(_canvas, L, B, 170, B);
         FigureRenderer.Ln(_canvas, 230, B, Rt, B);

@@ -1,10 +1,14 @@
-using BBTT.Runtime;
 
 namespace BBTT.Services;
 
 /// <summary>One input row of a calculator. Choices, when set, list the selectable options.</summary>
 public sealed record CalcInput(string Key, string Label, string Default, string? Unit = null,
-                               string[]? Choices = null, bool IsText = false);
+                               string[]? choices = null, bool listInput = false)
+{
+    public string[]? Choices { get; } = choices;
+    /// <summary>A list of values typed into one field is the text kind.</summary>
+    public bool IsText { get; } = listInput;
+}
 
 /// <summary>One displayed result row.</summary>
 public sealed record CalcOutput(string Label, string Value);

@@ -1,6 +1,6 @@
 using BBTT.Models;
-using static BBTT.Core;
-using static BBTT.QuestionEngine;
+using static BBTT.Services.Core;
+using static BBTT.Services.QuestionEngine;
 
 namespace BBTT.Services;
 

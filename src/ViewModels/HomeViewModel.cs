@@ -1,7 +1,7 @@
 using System.Windows.Input;
 using BBTT.Infrastructure;
 using BBTT.Models;
-using BBTT.Services.Core;
+using static BBTT.Services.Core;
 using Student = BBTT.Services.Core.Student;
 
 namespace BBTT.ViewModels;

@@ -2,7 +2,8 @@ using System.Windows.Input;
 using BBTT.Infrastructure;
 using BBTT.Models;
 using BBTT.Services;
-using BBTT.Services.Core;
+using static BBTT.Services.Core;
+using Student = BBTT.Services.Core.Student;
 
 namespace BBTT.ViewModels;
 

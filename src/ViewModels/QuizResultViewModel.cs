@@ -1,7 +1,7 @@
 using System.Windows.Input;
 using BBTT.Infrastructure;
 using BBTT.Services;
-using BBTT.Services.Core;
+using static BBTT.Services.Core;
 
 namespace BBTT.ViewModels;
 

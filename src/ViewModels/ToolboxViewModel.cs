@@ -4,7 +4,7 @@ using System.Windows.Data;
 using BBTT.Infrastructure;
 using BBTT.Models;
 using BBTT.Services;
-using BBTT.Services.Core;
+using static BBTT.Services.Core;
 
 namespace BBTT.ViewModels;
 

@@ -11,28 +11,6 @@ using static BBTT.Services.QuestionEngine;
 
 namespace BBTT.ViewModels;
 
-public sealed class ChoiceItem : ObservableObject
-{
-    public string Text { get; init; } = "";
-    public int Index { get; init; }
-    private bool _sel; public bool IsSelected { get => _sel; set => Set(ref _sel, value); }
-    private string _marker = ""; public string Marker { get => _marker; set => Set(ref _marker, value); }
-}
-
-public sealed class SequenceItem
-{
-    public string Text { get; init; } = "";
-}
-
-public sealed class MatchRow : ObservableObject
-{
-    public string Left { get; init; } = "";
-    public string Correct { get; init; } = "";
-    public IReadOnlyList<string> Options { get; init; } = System.Array.Empty<string>();
-    private string? _sel; public string? Selected { get => _sel; set => Set(ref _sel, value); }
-    private string _marker = ""; public string Marker { get => _marker; set => Set(ref _marker, value); }
-}
-
 public sealed class QuizViewModel : ObservableObject, IPage, IDisposable
 {
     public ExamMode Mode { get; }

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using BBTT.Controls;
 using BBTT.Models;
 using BBTT.Services;
-using BBTT.Simulation;
 
 namespace BBTT.ViewModels;
 

@@ -1,7 +1,8 @@
 using System.Windows;
 using System.Windows.Input;
 using BBTT.Models;
-using BBTT.Services.Core;
+using static BBTT.Services.Core;
+using Student = BBTT.Models.Student;
 
 namespace BBTT.Views;
 
