@@ -20,8 +20,8 @@ public partial class App : Application
         var profiles = new ProfileWindow();
         if (profiles.ShowDialog() != true || profiles.Selected is null) { Shutdown(); return; }
         SignIn(profiles.Selected);
-        ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow = new MainWindow();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow.Show();
     }
 
