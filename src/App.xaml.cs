@@ -12,7 +12,12 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        DispatcherUnhandledException += (_, a) => { Report(a.Exception); a.Handled = true; };
+        // A start that fails before the main window shows leaves nothing on screen, so it ends after the report.
+        DispatcherUnhandledException += (_, a) =>
+        {
+            Report(a.Exception); a.Handled = true;
+            if (ShutdownMode == ShutdownMode.OnExplicitShutdown && MainWindow?.IsVisible != true) Shutdown();
+        };
         AppDomain.CurrentDomain.UnhandledException += (_, a) => Report((Exception)a.ExceptionObject);
 
         // No window is open while the profile dialog closes, so the program ends only when told.

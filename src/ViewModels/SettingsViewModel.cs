@@ -26,7 +26,12 @@ public sealed class SettingsViewModel : IPage
     public ICommand SwitchProfileCommand { get; } = new RelayCommand(() =>
     {
         var w = new ProfileWindow { Owner = Application.Current.MainWindow };
-        if (w.ShowDialog() != true || w.Selected is null) return;
+        if (w.ShowDialog() != true || w.Selected is null)
+        {
+            // The dialog may have deleted the signed-in profile; the program does not stay on it.
+            if (Core.Db.GetStudents().All(s => s.Id != Core.Student.Id)) Application.Current.Shutdown();
+            return;
+        }
         App.SignIn(w.Selected);
         MainViewModel.Current.RefreshStudent();
         MainViewModel.Current.Go("home");

@@ -25,3 +25,12 @@ public sealed class IdentityConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
 }
+
+/// <summary>Shows a time stored in UTC in local time.</summary>
+public sealed class LocalTimeConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        => value is DateTime t ? t.ToLocalTime() : value;
+    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        => Binding.DoNothing;
+}
