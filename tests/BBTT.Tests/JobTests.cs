@@ -60,7 +60,12 @@ public class JobTests
         var subjects = Core.Content.Modules.Select(m => m.Subject).Append("troubleshooting").ToList();
         foreach (var subject in subjects)
             foreach (int n in new[] { 20, 25, 30 })
-                AssertAnswerable(Core.Questions.BuildSet(subject, n, 1, 5), n);
+            {
+                var set = Core.Questions.BuildSet(subject, n, 1, 5);
+                AssertAnswerable(set, n);
+                // An authored question comes back at most twice in one set.
+                Assert.All(set.Where(q => !q.Generated).GroupBy(q => q.Key), g => Assert.True(g.Count() <= 2, $"{subject}: {g.Key} x{g.Count()}"));
+            }
         AssertAnswerable(Core.Questions.BuildSet("mixed", 40, 1, 5), 40);
 
         var placement = Core.Questions.BuildPlacement();
