@@ -352,7 +352,8 @@ public static class FigureRenderer
     {
         // The extra height holds the caption at y=90.
         var cv = new Canvas { Width = 200, Height = caption ? 110 : 90 };
-        switch (name.ToLowerInvariant())
+        string key = name.ToLowerInvariant();
+        switch (key)
         {
             case "resistor":
                 ResistorH(cv, 10, 190, 45); break;
@@ -377,12 +378,12 @@ public static class FigureRenderer
             case "schottky": case "diode": case "zener": case "led":
                 Ln(cv, 10, 45, 80, 45); Ln(cv, 115, 45, 190, 45);
                 // The LED triangle is hollow, and the other diodes are filled.
-                Pth(cv, "M80,25 L80,65 L115,45 Z", "TextBrush", name == "led" ? "SurfaceBrush" : "TextBrush");
-                if (name == "zener") Pth(cv, "M108,22 L115,25 L115,65 L122,68");
-                else if (name == "schottky") Pth(cv, "M108,30 L108,25 L115,25 L115,65 L122,65 L122,60");
+                Pth(cv, "M80,25 L80,65 L115,45 Z", "TextBrush", key == "led" ? "SurfaceBrush" : "TextBrush");
+                if (key == "zener") Pth(cv, "M108,22 L115,25 L115,65 L122,68");
+                else if (key == "schottky") Pth(cv, "M108,30 L108,25 L115,25 L115,65 L122,65 L122,60");
                 else Ln(cv, 115, 25, 115, 65, 2.5);
                 // Two arrows pointing away from the body show emitted light.
-                if (name == "led") { Ln(cv, 100, 22, 116, 6, 1.6); Pth(cv, "M110,6 L117,5 L115,12", "TextBrush", null, 1.6); Ln(cv, 112, 28, 128, 12, 1.6); Pth(cv, "M122,12 L129,11 L127,18", "TextBrush", null, 1.6); }
+                if (key == "led") { Ln(cv, 100, 22, 116, 6, 1.6); Pth(cv, "M110,6 L117,5 L115,12", "TextBrush", null, 1.6); Ln(cv, 112, 28, 128, 12, 1.6); Pth(cv, "M122,12 L129,11 L127,18", "TextBrush", null, 1.6); }
                 Txt(cv, 60, 52, "A", 11, "TextMutedBrush"); Txt(cv, 124, 52, "K", 11, "TextMutedBrush");
                 break;
             case "battery":
@@ -429,7 +430,7 @@ public static class FigureRenderer
                 Ln(cv, 95, 56, 125, 76); Ln(cv, 125, 76, 125, 88, 2);
                 // The NPN arrow points out along the emitter, and the PNP arrow points in toward
                 // the base bar.
-                if (name == "npn") Pth(cv, "M112,72 L125,76 L118,64 Z", "TextBrush", "TextBrush", 1);
+                if (key == "npn") Pth(cv, "M112,72 L125,76 L118,64 Z", "TextBrush", "TextBrush", 1);
                 else Pth(cv, "M106,58 L95,56 L101,66 Z", "TextBrush", "TextBrush", 1);
                 Txt(cv, 22, 26, "B", 11, "TextMutedBrush"); Txt(cv, 132, 0, "C", 11, "TextMutedBrush"); Txt(cv, 132, 74, "E", 11, "TextMutedBrush");
                 break;

@@ -83,8 +83,9 @@ public sealed class PowerSupplyDemo : DemoBase
                 {
                     double t = x * tdiv * 1e-3;
                     // DC stages are shifted down 2 div, matching the ground marker in the scope
-                    // label.
-                    return (Math.Abs(vpk * Math.Sin(2 * Math.PI * 60 * t)) - diode) / vdiv - 2;
+                    // label. Below two diode drops the bridge conducts nothing, so the output
+                    // rests at 0 V.
+                    return Math.Max(0, Math.Abs(vpk * Math.Sin(2 * Math.PI * 60 * t)) - diode) / vdiv - 2;
                 };
                 break;
             case 3: // filter cap

@@ -162,15 +162,15 @@ public static class Calculators
             Inputs = [new("code","Marking","472",listInput:true)],
             Compute = c => { string code=c.Str("code").Trim().ToUpperInvariant();
                 double v;
-                // R marks the decimal point, so 4R7 → 4.7 and R47 → 0.47. A malformed string makes
-                // double.Parse throw.
-                if (code.Contains('R')) v = double.Parse(code.Replace('R','.'), CultureInfo.InvariantCulture);
-                else if (code.Length==3 && char.IsLetter(code[2]) && int.TryParse(code[..2], out int idx) && idx is>=1 and <=96)
+                if (code.Length==3 && char.IsLetter(code[2]) && int.TryParse(code[..2], out int idx) && idx is>=1 and <=96)
                 { double M = code[2] switch { 'Z'=>0.001,'R'or'Y'=>0.01,'S'or'X'=>0.1,'A'=>1, 'B'or'H'=>10,'C'=>100,'D'=>1000,'E'=>10000,'F'=>100000,
                         _=>throw new FormatException("Unknown EIA-96 multiplier letter.") };
                   // The pattern check keeps idx in 1–96, so the index is in range. For example,
                   // 01C → 100 × 100 = 10 kΩ.
                   v = Eia96[idx-1]*M; }
+                // Otherwise R marks the decimal point, so 4R7 → 4.7 and R47 → 0.47. A malformed
+                // string makes double.Parse throw.
+                else if (code.Contains('R')) v = double.Parse(code.Replace('R','.'), CultureInfo.InvariantCulture);
                 else if ((code.Length==3||code.Length==4) && code.All(char.IsDigit))
                     v = int.Parse(code[..(code.Length-1)])*Math.Pow(10,code[^1]-'0');
                 else throw new FormatException("Unrecognized code.");
@@ -181,8 +181,9 @@ public static class Calculators
             Compute = c => { string code=new(c.Str("code").Trim().TakeWhile(char.IsDigit).ToArray());
                 if (code.Length<2) throw new FormatException("Enter a code such as 104 or 472.");
                 // Three digits are read as two digits × 10^third, so 104 → 10 × 10⁴ = 100 000 pF =
-                // 100 nF. Two digits or more than three are read as plain picofarads.
-                double pf = code.Length==3 ? int.Parse(code[..2])*Math.Pow(10,code[2]-'0') : int.Parse(code);
+                // 100 nF; a third digit 8 or 9 means × 0.01 or × 0.1. Two digits or more than three
+                // are read as plain picofarads.
+                double pf = code.Length==3 ? int.Parse(code[..2])*(code[2] switch { '8'=>0.01, '9'=>0.1, var d=>Math.Pow(10,d-'0') }) : int.Parse(code);
                 return [new("Capacitance", F(pf*1e-12,"F")), new("In pF", $"{pf:#,0.##} pF"),
                         new("In nF", $"{pf/1000:#,0.###} nF"), new("In µF", $"{pf/1e6:0.######} µF")]; } },
         new() { Name = "Series / parallel capacitance", Category = "Components",

@@ -162,8 +162,8 @@ public static partial class Eng
         string suffix = m.Groups[2].Value;
         // Strip ANY known unit alias so any-quantity parsing is robust.
         string build = suffix;
-        // "Wh" and "Ah" come before "W", "A" and "H" so the whole unit is stripped.
-        foreach (string alias in new[] { "ohms", "ohm", "Ω", "Hz", "Wh", "Ah", "V", "A", "W", "F", "H", "s", "%" })
+        // Longer aliases come first, so "volts" and "Wh" are stripped whole, not only "s" or "h".
+        foreach (string alias in UnitAliases.Values.SelectMany(a => a).OrderByDescending(a => a.Length))
         {
             if (build.EndsWith(alias, StringComparison.Ordinal) && build.Length >= alias.Length)
             { build = build[..^alias.Length]; break; }

@@ -296,9 +296,10 @@ public sealed class MainViewModel : ObservableObject
         if (_toolbox == null || !_toolbox.IsLoaded)
         {
             _toolbox = new ToolboxWindow { Owner = Application.Current.MainWindow };
-            // Each new window adds another handler. Every handler closes whichever window _toolbox
-            // refers to when the lock engages.
-            Core.ExamLockChanged += () => { if (Core.ExamLock) _toolbox?.Close(); };
+            // The window closes when the lock engages; closing removes its handler.
+            Action onLock = () => { if (Core.ExamLock) _toolbox?.Close(); };
+            Core.ExamLockChanged += onLock;
+            _toolbox.Closed += (_, _) => Core.ExamLockChanged -= onLock;
             _toolbox.Show();
         }
         else _toolbox.Activate();

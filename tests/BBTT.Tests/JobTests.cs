@@ -165,6 +165,7 @@ public class JobTests
 
         Assert.Contains(new CalcOutput("Current", "12 mA"), Compute("Ohm's Law", ("solve", "1")));
         Assert.Contains(new CalcOutput("Output voltage", "8 V"), Compute("Voltage divider"));
+        Assert.Contains(new CalcOutput("Resistance", "3.24 Ω"), Compute("SMD resistor code", ("code", "50R")));
     }
 
     private static List<CalcOutput> Compute(string name, params (string Key, string Value)[] set)
