@@ -1,10 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Controls;
-using BBTT.Controls;
-using BBTT.Models;
-using BBTT.Services;
-
 namespace BBTT.ViewModels;
 
 public interface IPage { string Title { get; } }
