@@ -17,9 +17,9 @@ public sealed class LogicGateDemo : DemoBase
             _gate.Items.Add(g);
         _gate.SelectedIndex = 0;
         _gate.SelectionChanged += (_, _) => Update();
-        var row = new TextBlock { Text = "Gate", FontWeight = FontWeights.SemiBold };
-        row.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
-        Controls.Children.Add(row);
+        var label = new TextBlock { Text = "Gate", FontWeight = FontWeights.SemiBold };
+        label.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
+        Controls.Children.Add(label);
         Controls.Children.Add(_gate);
 
         _a = new ToggleButton { Content = "Input A: 0", Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(12, 6, 12, 6) };

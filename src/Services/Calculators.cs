@@ -142,7 +142,7 @@ public static class Calculators
                 return outs; } },
         new() { Name = "Value → color bands", Category = "Components", Help = "Finds the 4-band and 5-band colors for a resistor value.",
             Inputs = [new("r","Resistance","4.7k","Ω")],
-            Compute = c => { double r=c.Num("r"); string Decode(int digits) {
+            Compute = c => { double r=c.Num("r"); string Bands(int digits) {
                     // The exponent leaves `digits` significant digits in the mantissa. For
                     // example, 4700 with 2 digits gives exp = 2 and mant = 47.
                     int exp = (int)Math.Floor(Math.Log10(r)) - (digits-1);
@@ -156,18 +156,18 @@ public static class Calculators
                     // and Silver. Values that need any other exponent show "?".
                     string mult = exp>=0 && exp<=9 ? Colors[exp] : exp==-1 ? "Gold" : exp==-2 ? "Silver" : "?";
                     return string.Join(" – ", dig.Append(mult)); }
-                return [new("4-band (2 digits + multiplier)", $"{Decode(2)} – tolerance"),
-                        new("5-band (3 digits + multiplier)", $"{Decode(3)} – tolerance")]; } },
+                return [new("4-band (2 digits + multiplier)", $"{Bands(2)} – tolerance"),
+                        new("5-band (3 digits + multiplier)", $"{Bands(3)} – tolerance")]; } },
         new() { Name = "SMD resistor code", Category = "Components", Help = "Three-digit (472), four-digit (4702), R-notation (4R7) or EIA-96 (01C).",
             Inputs = [new("code","Marking","472",listInput:true)],
             Compute = c => { string code=c.Str("code").Trim().ToUpperInvariant();
                 double v;
                 if (code.Length==3 && char.IsLetter(code[2]) && int.TryParse(code[..2], out int idx) && idx is>=1 and <=96)
-                { double M = code[2] switch { 'Z'=>0.001,'R'or'Y'=>0.01,'S'or'X'=>0.1,'A'=>1, 'B'or'H'=>10,'C'=>100,'D'=>1000,'E'=>10000,'F'=>100000,
+                { double mult = code[2] switch { 'Z'=>0.001,'R'or'Y'=>0.01,'S'or'X'=>0.1,'A'=>1, 'B'or'H'=>10,'C'=>100,'D'=>1000,'E'=>10000,'F'=>100000,
                         _=>throw new FormatException("Unknown EIA-96 multiplier letter.") };
                   // The pattern check keeps idx in 1–96, so the index is in range. For example,
                   // 01C → 100 × 100 = 10 kΩ.
-                  v = Eia96[idx-1]*M; }
+                  v = Eia96[idx-1]*mult; }
                 // Otherwise R marks the decimal point, so 4R7 → 4.7 and R47 → 0.47. A malformed
                 // string makes double.Parse throw.
                 else if (code.Contains('R')) v = double.Parse(code.Replace('R','.'), CultureInfo.InvariantCulture);
@@ -299,7 +299,7 @@ public static class Calculators
                 return [new("Input power", F(pin,"W")), new("Output power", F(pout,"W")), new("Efficiency", $"{100*pout/pin:0.#}%"),
                         new("Heat dissipated", F(pin-pout,"W"))]; } },
         new() { Name = "Wire voltage drop", Category = "Power", Help = "Copper at 20 °C. Length is one-way; the calculation includes the return conductor.",
-            Inputs = [new("awg","Wire gauge (AWG)","2",choices:Enumerable.Range(0,15).Select(i=>$"AWG {10+i*2-2}").ToArray()),
+            Inputs = [new("awg","Wire gauge (AWG)","2",choices:Enumerable.Range(0,15).Select(i=>$"AWG {8+i*2}").ToArray()),
                       new("len","One-way length (m)","10"),new("i","Current","5","A"),new("v","Source voltage","12","V")],
             Compute = c => { int awgNo = 8+c.Choice("awg")*2; double d = 127/1e6 * Math.Pow(92, (36-awgNo)/39.0);
                 // The factor 2 adds the return conductor. For AWG 12 over 10 m this gives about

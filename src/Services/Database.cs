@@ -128,7 +128,7 @@ public sealed class Database
         Query("SELECT text FROM notes WHERE student = @p0 AND lesson = @p1", r => r.GetString(0), id, lessonId).FirstOrDefault() ?? "";
 
     /// <summary>(lesson id, text) of every note that has text.</summary>
-    public List<(string, string)> GetNotes(long id) =>
+    public List<(string LessonId, string Text)> GetNotes(long id) =>
         Query("SELECT lesson, text FROM notes WHERE student = @p0 AND trim(text) <> '' ORDER BY rowid", r => (r.GetString(0), r.GetString(1)), id);
 
     // ---------- training time ----------

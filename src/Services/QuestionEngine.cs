@@ -167,8 +167,8 @@ public sealed class QuestionEngine
             double pG = genAt.Count == 0 ? 0 : (fixedAt.Count == 0 ? 1 : .4);
             if (_r.NextDouble() < pG)
                 return MakeGenerated(Weighted(genAt, x => x.Skill), level);
-            var d = Weighted(fixedAt, x => x.Item1.Skill);
-            return FromDef(d.Item1, d.Item2);
+            var d = Weighted(fixedAt, x => x.Def.Skill);
+            return FromDef(d.Def, d.Module);
         }
         return null;
     }
@@ -261,12 +261,12 @@ public sealed class QuestionEngine
     private Question? PickPlacement(int level, HashSet<string> used, Dictionary<string, int> subjectUse)
     {
         // A null skill counts as eligible.
-        bool eligible(string? skill) => skill == null || !PlacementExcludedSkills.Contains(skill);
+        bool Eligible(string? skill) => skill == null || !PlacementExcludedSkills.Contains(skill);
         // Only catalog items flagged Placement at exactly this level.
         var pool = FixedPool("mixed", null)
-            .Where(x => x.Def.Level == level && x.Def.Placement && !used.Contains(x.Def.Id) && eligible(x.Def.Skill))
+            .Where(x => x.Def.Level == level && x.Def.Placement && !used.Contains(x.Def.Id) && Eligible(x.Def.Skill))
             .ToList();
-        var gens = _gens.Where(g => g.MinLevel <= level && level <= g.MaxLevel && eligible(g.Skill) && !used.Contains("gen:" + g.Skill)).ToList();
+        var gens = _gens.Where(g => g.MinLevel <= level && level <= g.MaxLevel && Eligible(g.Skill) && !used.Contains("gen:" + g.Skill)).ToList();
         // Generated questions are capped at PlacementLevels.Length / 4 = 5 per test, with none at
         // level 4 or above. The count covers every "gen:" key in used, including ones added by the
         // Next fallback.
@@ -288,8 +288,8 @@ public sealed class QuestionEngine
             g.Level = level;
             return g;
         }
-        var d = Weighted(subFixed, x => x.Item1.Skill);
-        return FromDef(d.Item1, d.Item2);
+        var d = Weighted(subFixed, x => x.Def.Skill);
+        return FromDef(d.Def, d.Module);
     }
 
     // ---------- fixed question pool ----------
@@ -569,7 +569,7 @@ public sealed class QuestionEngine
             // Each entry is (fault, TP1, TP2), measured to ground. TP1 sits above R2 + R3 and TP2
             // above R3. An open stops all current, so points below it read 0 V and points above it
             // read the source. A short takes that resistor out of the divider.
-            var faults = new List<(string, double, double)>
+            var faults = new List<(string Fault, double Tp1, double Tp2)>
             {
                 ("R1 open", 0, 0),
                 ("R2 open", v, 0),
@@ -581,8 +581,8 @@ public sealed class QuestionEngine
             var pick = faults[_r.Next(faults.Count)];
             double total = rs.Sum();
             double healthy1 = v * (rs[1] + rs[2]) / total, healthy2 = v * rs[2] / total;
-            return Mc(lvl, $"Normally TP1 = {V(healthy1)} and TP2 = {V(healthy2)}. You measure TP1 = {V(pick.Item2)} and TP2 = {V(pick.Item3)} (to ground). Which fault is most likely?",
-                pick.Item1, faults.Select(f => f.Item1).OrderBy(_ => _r.Next()),
+            return Mc(lvl, $"Normally TP1 = {V(healthy1)} and TP2 = {V(healthy2)}. You measure TP1 = {V(pick.Tp1)} and TP2 = {V(pick.Tp2)} (to ground). Which fault is most likely?",
+                pick.Fault, faults.Select(f => f.Fault).OrderBy(_ => _r.Next()),
                 "An open component drops the full source voltage across itself (no current, so no drop anywhere else). A shorted component drops 0 V and the remaining resistors share the source voltage.",
                 null, SeriesFigure(v, rs, 1, null, 2), "Ask: where did the voltage go? An open part has all of it; a shorted part has none.");
         });
@@ -655,13 +655,13 @@ public sealed class QuestionEngine
             if (_r.Next(2) == 0)
             {
                 // Exponents −6 to −8 give 10 nF to 8.2 µF.
-                double cval = E12[_r.Next(12)] * Math.Pow(10, -_r.Next(6, 9)); // nF realm
+                double cval = E12[_r.Next(E12.Length)] * Math.Pow(10, -_r.Next(6, 9)); // nF realm
                 double xc = 1 / (2 * Math.PI * f * cval);
                 return Num(lvl, $"What is the capacitive reactance of a {Eng.Format(cval, "F")} capacitor at {Eng.Format(f, "Hz")}?", xc, "Ω",
                     $"Xc = 1 / (2πfC) = 1 / (2π × {f} × {Eng.Format(cval, "F")}) = {R(xc)}.", "Xc = 1 / (2πfC)", null, .03);
             }
             // 100 µH to 82 mH.
-            double lval = E12[_r.Next(12)] * Math.Pow(10, -_r.Next(2, 5));
+            double lval = E12[_r.Next(E12.Length)] * Math.Pow(10, -_r.Next(2, 5));
             double xl = 2 * Math.PI * f * lval;
             return Num(lvl, $"What is the inductive reactance of a {Eng.Format(lval, "H")} inductor at {Eng.Format(f, "Hz")}?", xl, "Ω",
                 $"XL = 2πfL = 2π × {f} × {Eng.Format(lval, "H")} = {R(xl)}.", "XL = 2πfL", null, .03);
@@ -672,7 +672,7 @@ public sealed class QuestionEngine
         {
             double rr = Res(3, 5);
             // 100 nF to 82 µF, with R from 1 kΩ to 820 kΩ.
-            double cc = E12[_r.Next(12)] * Math.Pow(10, -_r.Next(5, 8)); // uF realm
+            double cc = E12[_r.Next(E12.Length)] * Math.Pow(10, -_r.Next(5, 8)); // uF realm
             double tau = rr * cc;
             if (_r.Next(2) != 0)
                 return Num(lvl, $"Approximately how long does a capacitor take to fully charge (5τ) through {R(rr)} if C = {Eng.Format(cc, "F")}?", 5 * tau, "s",
@@ -779,8 +779,8 @@ public sealed class QuestionEngine
         Add("components", "capacitance", 3, 4, lvl =>
         {
             // Each capacitor is 1 µF to 820 µF.
-            double c1 = E12[_r.Next(12)] * 1e-6 * Math.Pow(10, _r.Next(0, 3));
-            double c2 = E12[_r.Next(12)] * 1e-6 * Math.Pow(10, _r.Next(0, 3));
+            double c1 = E12[_r.Next(E12.Length)] * 1e-6 * Math.Pow(10, _r.Next(0, 3));
+            double c2 = E12[_r.Next(E12.Length)] * 1e-6 * Math.Pow(10, _r.Next(0, 3));
             bool series = _r.Next(2) == 0;
             double total = series ? c1 * c2 / (c1 + c2) : c1 + c2;
             return Num(lvl, $"What is the total capacitance of {Eng.Format(c1, "F")} and {Eng.Format(c2, "F")} connected in {(series ? "series" : "parallel")}?",
@@ -795,12 +795,12 @@ public sealed class QuestionEngine
         {
             var pairs = new[]
             {
-                (E12[_r.Next(12)] * 1000 * Math.Pow(10, _r.Next(0, 3)), "Ω", "kΩ"),
+                (E12[_r.Next(E12.Length)] * 1000 * Math.Pow(10, _r.Next(0, 3)), "Ω", "kΩ"),
                 (_r.Next(1, 999) * .001, "A", "mA"),
                 (_r.Next(1, 999) * 1e-6, "F", "µF"),
                 (_r.Next(1, 999) * 1000.0, "Hz", "kHz"),
                 (_r.Next(1, 999) * 1e-3, "s", "ms"),
-                (E12[_r.Next(12)] * 1e6, "Ω", "MΩ"),
+                (E12[_r.Next(E12.Length)] * 1e6, "Ω", "MΩ"),
                 (_r.Next(1, 999) * 1e-9, "F", "nF"),
             };
             var (value, unit, display) = pairs[_r.Next(pairs.Length)];
@@ -836,7 +836,7 @@ public sealed class QuestionEngine
         Add("multimeters", "meter-accuracy", 3, 5, lvl =>
         {
             // Next's upper bound is exclusive, so readings run 1.00 to 39.99 V.
-            double reading = Math.Round(_r.Next(100, 4000) / 100.0, 2);  // 1.00-40.00 V
+            double reading = Math.Round(_r.Next(100, 4000) / 100.0, 2);
             double pct = new[] { .05, .1, .5, 1 }[_r.Next(4)];
             int counts = _r.Next(1, 6);
             // Example: 12.00 V at 0.5 % with 2 counts gives 0.06 + 0.02 = ±0.08 V.
@@ -865,7 +865,7 @@ public sealed class QuestionEngine
         {
             double rr = Res(3, 4);
             // C runs 1 nF to 820 nF and R 1 kΩ to 82 kΩ.
-            double cc = E12[_r.Next(12)] * Math.Pow(10, -_r.Next(7, 10));
+            double cc = E12[_r.Next(E12.Length)] * Math.Pow(10, -_r.Next(7, 10));
             double fc = 1 / (2 * Math.PI * rr * cc);
             return Num(lvl, $"What is the −3 dB cutoff frequency of an RC filter with R = {R(rr)} and C = {Eng.Format(cc, "F")}?", fc,
                 "Hz", $"fc = 1 / (2πRC) = {Eng.Format(fc, "Hz")}.", "fc = 1 / (2πRC)", null, .03);

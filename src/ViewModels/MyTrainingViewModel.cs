@@ -63,8 +63,8 @@ public sealed class MyTrainingViewModel : ObservableObject, IPage
         Bookmarks = Db.GetBookmarks(_sid).Select(id => Content.LessonById(id)).Where(l => l is not null)
             .Select(l => new NamedLesson { Lesson = l! }).ToList();
         // Note previews are cut to 140 characters followed by an ellipsis.
-        Notes = Db.GetNotes(_sid).Select(n => (Content.LessonById(n.Item1), n.Item2)).Where(x => x.Item1 is not null)
-            .Select(x => new NamedLesson { Lesson = x.Item1!, Extra = x.Item2.Length > 140 ? x.Item2[..140] + "…" : x.Item2 }).ToList();
+        Notes = Db.GetNotes(_sid).Select(n => (Lesson: Content.LessonById(n.LessonId), n.Text)).Where(x => x.Lesson is not null)
+            .Select(x => new NamedLesson { Lesson = x.Lesson!, Extra = x.Text.Length > 140 ? x.Text[..140] + "…" : x.Text }).ToList();
 
         Recommended = Services.Core.Competency.RecommendedLesson(_sid);
 
