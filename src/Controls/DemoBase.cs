@@ -79,8 +79,8 @@ public abstract class DemoBase : UserControl
     {
         // min, max and value must all be positive for Log10. Step 0 keeps the slider continuous in
         // log space.
-        return AddSlider(label, System.Math.Log10(min), System.Math.Log10(max), System.Math.Log10(value),
-            v => Eng.Format(Nice(System.Math.Pow(10, v)), unit, 3), 0);
+        return AddSlider(label, Math.Log10(min), Math.Log10(max), Math.Log10(value),
+            v => Eng.Format(Nice(Math.Pow(10, v)), unit, 3), 0);
     }
 
     /// <summary>
@@ -89,11 +89,11 @@ public abstract class DemoBase : UserControl
     /// </summary>
     protected static double Nice(double v)
     {
-        double p = System.Math.Pow(10, System.Math.Floor(System.Math.Log10(v)));
-        return System.Math.Round(v / p * 10) / 10 * p;
+        double p = Math.Pow(10, Math.Floor(Math.Log10(v)));
+        return Math.Round(v / p * 10) / 10 * p;
     }
 
-    protected static double LogVal(Slider s) => Nice(System.Math.Pow(10, s.Value));
+    protected static double LogVal(Slider s) => Nice(Math.Pow(10, s.Value));
 
     /// <summary>
     /// Creates the row the first time a key is used. Rows appear in first-call order, and emphasize
@@ -128,7 +128,6 @@ public abstract class DemoBase : UserControl
     protected static Viewbox Fit(FrameworkElement e, double maxWidth = 520)
     {
         // Uniform scaling keeps the figure's proportions. It is never drawn wider than maxWidth.
-        var vb = new Viewbox { Child = e, Stretch = System.Windows.Media.Stretch.Uniform, MaxWidth = maxWidth, HorizontalAlignment = HorizontalAlignment.Left };
-        return vb;
+        return new Viewbox { Child = e, Stretch = Stretch.Uniform, MaxWidth = maxWidth, HorizontalAlignment = HorizontalAlignment.Left };
     }
 }

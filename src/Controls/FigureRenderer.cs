@@ -21,15 +21,14 @@ public static class FigureRenderer
             "series" => Series(f),
             "parallel" => Parallel(f),
             "scope" => Scope(f.Name ?? "sine", f.Values.ElementAtOrDefault(0) is > 0 and var a ? a : 2, f.Values.ElementAtOrDefault(1) is > 0 and var v ? v : 3, f.Labels),
-            "gate" => Gate(f.Name ?? "AND", f.Values, (int?)null),
+            "gate" => Gate(f.Name ?? "AND", f.Values),
             "colorbands" => ColorBands(f.Labels),
             "symbol" => Symbol(f.Name ?? "resistor", f.Text == "caption"),
             "blocks" => Blocks(f.Labels),
             _ => Unknown(f.Kind)
         };
         // scale uniformly, capped by the canvas width so a small figure is not blown up disproportionately.
-        var vb = new Viewbox { Child = canvas, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.Both, MaxWidth = canvas.Width * 1.25 * scale, HorizontalAlignment = HorizontalAlignment.Left };
-        return vb;
+        return new Viewbox { Child = canvas, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.Both, MaxWidth = canvas.Width * 1.25 * scale, HorizontalAlignment = HorizontalAlignment.Left };
     }
 
     // ---- drawing helpers ----
@@ -106,7 +105,7 @@ public static class FigureRenderer
     {
         Ln(c, x, y, x, y + 10); Ln(c, x - 14, y + 10, x + 14, y + 10, 2); Ln(c, x - 9, y + 16, x + 9, y + 16, 2); Ln(c, x - 4, y + 22, x + 4, y + 22, 2);
     }
-    private static string Rv(double v) => Eng.Format(v, "Ω")!;
+    private static string Rv(double v) => Eng.Format(v, "Ω");
 
     private static Canvas Series(Figure f)
     {
@@ -120,7 +119,7 @@ public static class FigureRenderer
         double x0 = 90, xr = 250;
         // Values[0] is the source voltage and the rest are resistances. A missing voltage shows as
         // 0 formatted.
-        BatteryV(cv, x0, top, botY, Eng.Format(vin, "V") ?? "");
+        BatteryV(cv, x0, top, botY, Eng.Format(vin, "V"));
         Ln(cv, x0, top, xr, top); Ln(cv, x0, botY, xr, botY);
         for (int i = 0; i < rs.Length; i++)
         {

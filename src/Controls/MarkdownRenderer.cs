@@ -21,19 +21,19 @@ public static partial class MarkdownRenderer
     /// Bold is tried before italic, and italic needs a non-space after the first '*', so a lone or
     /// spaced asterisk stays literal.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("(\\*\\*[^*]+\\*\\*|\\*[^*\\s][^*]*\\*|`[^`]+`)")]
-    private static partial System.Text.RegularExpressions.Regex InlineRegex();
+    [GeneratedRegex("(\\*\\*[^*]+\\*\\*|\\*[^*\\s][^*]*\\*|`[^`]+`)")]
+    private static partial Regex InlineRegex();
     /// <summary>
     /// Anchored at both ends, so the trimmed line must be the whole embed. The argument cannot
     /// contain ']'.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("^\\[\\[(\\w+):([^\\]]*)\\]\\]$")]
-    private static partial System.Text.RegularExpressions.Regex FigureRegex();
+    [GeneratedRegex("^\\[\\[(\\w+):([^\\]]*)\\]\\]$")]
+    private static partial Regex FigureRegex();
     public static FlowDocument Render(string markdown, double fontSize = 15)
     {
         var doc = new FlowDocument
         {
-            FontFamily = new System.Windows.Media.FontFamily("Segoe UI"),
+            FontFamily = new FontFamily("Segoe UI"),
             FontSize = fontSize,
             PagePadding = new Thickness(4, 0, 12, 24),
             LineHeight = fontSize * 1.55,
@@ -101,7 +101,7 @@ public static partial class MarkdownRenderer
                 // '`' show literally.
                 var mb = new Paragraph(new Run(line.Trim('$', ' ')))
                 {
-                    FontFamily = new System.Windows.Media.FontFamily("Cambria Math, Cambria, Segoe UI"),
+                    FontFamily = new FontFamily("Cambria Math, Cambria, Segoe UI"),
                     FontSize = fontSize * 1.3,
                     TextAlignment = TextAlignment.Center,
                     Padding = new Thickness(8),
@@ -141,9 +141,9 @@ public static partial class MarkdownRenderer
                 string qt = string.Join(" ", quote);
                 // Colour depends only on how the joined text starts, so the label must open in
                 // bold, such as "**Warning:". The match ignores case.
-                string style = qt.StartsWith("**Warning", System.StringComparison.OrdinalIgnoreCase)
-                               || qt.StartsWith("**Danger", System.StringComparison.OrdinalIgnoreCase) ? "DangerBrush"
-                             : qt.StartsWith("**Common mistake", System.StringComparison.OrdinalIgnoreCase) ? "WarningBrush"
+                string style = qt.StartsWith("**Warning", StringComparison.OrdinalIgnoreCase)
+                               || qt.StartsWith("**Danger", StringComparison.OrdinalIgnoreCase) ? "DangerBrush"
+                             : qt.StartsWith("**Common mistake", StringComparison.OrdinalIgnoreCase) ? "WarningBrush"
                              : "AccentBrush";
                 var p = new Paragraph
                 {
@@ -181,7 +181,7 @@ public static partial class MarkdownRenderer
             bool bullet = line.StartsWith("- ") || line.StartsWith("* ");
             // Bullets need a space after the marker, so a line opening with *italic* or **bold**
             // stays paragraph text. Numbered items accept "1." or "1)".
-            bool ordered = System.Text.RegularExpressions.Regex.IsMatch(line, @"^\d+[.)] ");
+            bool ordered = Regex.IsMatch(line, @"^\d+[.)] ");
             if (bullet || ordered)
             {
                 FlushPara();
@@ -198,9 +198,9 @@ public static partial class MarkdownRenderer
                     // lines starts a new list. Source numbers are dropped and items renumber from
                     // 1.
                     bool matches = bullet ? (l.StartsWith("- ") || l.StartsWith("* "))
-                                          : System.Text.RegularExpressions.Regex.IsMatch(l, @"^\d+[.)] ");
+                                          : Regex.IsMatch(l, @"^\d+[.)] ");
                     if (!matches) break;
-                    string content = bullet ? l[2..] : System.Text.RegularExpressions.Regex.Replace(l, @"^\d+[.)] ", "");
+                    string content = bullet ? l[2..] : Regex.Replace(l, @"^\d+[.)] ", "");
                     var p = new Paragraph { Margin = new Thickness(0, 0, 0, 4) };
                     AddInlines(p.Inlines, content);
                     list.ListItems.Add(new ListItem(p));
@@ -291,7 +291,7 @@ public static partial class MarkdownRenderer
                 target.Add(new Bold(new Run(token[2..^2])));
             else if (token.StartsWith("`") && token.EndsWith("`") && token.Length > 2)
             {
-                var run = new Run(token[1..^1]) { FontFamily = new System.Windows.Media.FontFamily("Cascadia Mono, Consolas") };
+                var run = new Run(token[1..^1]) { FontFamily = new FontFamily("Cascadia Mono, Consolas") };
                 run.SetResourceReference(TextElement.BackgroundProperty, "SurfaceAltBrush");
                 target.Add(run);
             }

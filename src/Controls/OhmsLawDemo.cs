@@ -45,10 +45,10 @@ public sealed class OhmsLawDemo : DemoBase
         FigureRenderer.ResistorV(_canvas, Rt, T, B);
         FigureRenderer.Txt(_canvas, Rt + 16, 110, "R", 14, "TextBrush", true);
 
-        _glow = new Ellipse { Width = L, Height = L };
+        _glow = new Ellipse { Width = 60, Height = 60 };
         Canvas.SetLeft(_glow, 170); Canvas.SetTop(_glow, 180);
         _canvas.Children.Add(_glow);
-        var lamp = new Ellipse { Width = T, Height = T, StrokeThickness = 2 };
+        var lamp = new Ellipse { Width = 40, Height = 40, StrokeThickness = 2 };
         lamp.SetResourceReference(Shape.StrokeProperty, "TextBrush");
         Canvas.SetLeft(lamp, 180); Canvas.SetTop(lamp, 190);
         _canvas.Children.Add(lamp);

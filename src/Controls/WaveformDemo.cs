@@ -49,8 +49,7 @@ public sealed class WaveformDemo : DemoBase
         double pk = _peak.Value, f = LogVal(_freq), off = _offset.Value;
         // Triangle and sawtooth share pk/√3 through the default arm. A square wave's RMS equals
         // its peak.
-        double rmsShape = shape switch { "square" => pk, "sine" => pk / Math.Sqrt(2), _ => pk / Math.Sqrt(3) };
-        double rms = rmsShape;
+        double rms = shape switch { "square" => pk, "sine" => pk / Math.Sqrt(2), _ => pk / Math.Sqrt(3) };
         // The AC and DC parts add in quadrature. A 10 V sine with 5 V offset → √(50 + 25) ≈ 8.66
         // V.
         double trueRms = Math.Sqrt(rms * rms + off * off);

@@ -15,7 +15,7 @@ public sealed class QuizViewModel : ObservableObject, IPage, IDisposable
 {
     public ExamMode Mode { get; }
     public string Subject { get; }
-    public string Title => $"{ModeName} – {BBTT.Services.Core.Content.SubjectTitle(Subject)}";
+    public string Title => $"{ModeName} – {Content.SubjectTitle(Subject)}";
     public string ModeName => TestCenterViewModel.AllModes.FirstOrDefault(m => m.Mode == Mode)?.Name ?? (Mode == ExamMode.Targeted ? "Targeted practice" : Mode.ToString());
 
     public bool ImmediateFeedback => Mode is ExamMode.Study or ExamMode.Practice or ExamMode.Targeted;
@@ -25,7 +25,7 @@ public sealed class QuizViewModel : ObservableObject, IPage, IDisposable
     public bool IsFormal => Mode is ExamMode.Timed or ExamMode.Final or ExamMode.Challenge or ExamMode.Competency;
 
     // ----------------------------- state -------------------------------
-    private readonly long _sid = BBTT.Services.Core.Student.Id;
+    private readonly long _sid = Core.Student.Id;
     private readonly List<string> _recent = new();
     private readonly List<(Question q, bool ok)> _answers = new();
     private readonly List<ReviewItem> _review = new();
@@ -113,7 +113,7 @@ public sealed class QuizViewModel : ObservableObject, IPage, IDisposable
         OpenLessonCommand = new RelayCommand(() =>
         {
             if (Skills.TryGetValue(_q.Skill, out var sk) &&
-                BBTT.Services.Core.Content.LessonById(sk.LessonId) is { } lesson)
+                Content.LessonById(sk.LessonId) is { } lesson)
                 MainViewModel.Current.Show(new LessonViewModel(lesson), "learn");
         }, () => _answered && Skills.ContainsKey(_q?.Skill ?? "") && !IsFormal);
 
@@ -203,15 +203,15 @@ public sealed class QuizViewModel : ObservableObject, IPage, IDisposable
         _ => Choices.Any(c => c.IsSelected)
     };
 
-    public System.Windows.Input.ICommand SubmitCommand { get; }
-    public System.Windows.Input.ICommand NextCommand { get; }
-    public System.Windows.Input.ICommand HintCommand { get; }
-    public System.Windows.Input.ICommand EndCommand { get; }
-    public System.Windows.Input.ICommand SelectChoiceCommand { get; }
-    public System.Windows.Input.ICommand EnterCommand { get; }
-    public System.Windows.Input.ICommand MoveUpCommand { get; }
-    public System.Windows.Input.ICommand MoveDownCommand { get; }
-    public System.Windows.Input.ICommand OpenLessonCommand { get; }
+    public ICommand SubmitCommand { get; }
+    public ICommand NextCommand { get; }
+    public ICommand HintCommand { get; }
+    public ICommand EndCommand { get; }
+    public ICommand SelectChoiceCommand { get; }
+    public ICommand EnterCommand { get; }
+    public ICommand MoveUpCommand { get; }
+    public ICommand MoveDownCommand { get; }
+    public ICommand OpenLessonCommand { get; }
 
     private void Load(Question q)
     {
@@ -277,7 +277,7 @@ public sealed class QuizViewModel : ObservableObject, IPage, IDisposable
                 ok = parsed && Eng.Matches(v, Q.NumericAnswer, Q.Tolerance);
                 // The display unit is appended only when the entry parsed and the student typed no
                 // letters, such as a prefix or unit, of their own.
-                yourText = NumericText + (parsed && NumericText.Any(char.IsLetter) == false && Q.DisplayUnit.Length > 0 ? " " + Q.DisplayUnit : "");
+                yourText = NumericText + (parsed && !NumericText.Any(char.IsLetter) && Q.DisplayUnit.Length > 0 ? " " + Q.DisplayUnit : "");
                 correctText = string.IsNullOrEmpty(Q.BaseUnit) ? Eng.Sig(Q.NumericAnswer) : Eng.Format(Q.NumericAnswer, Q.BaseUnit);
                 // In feedback modes an unreadable answer is not recorded, so the student can
                 // correct it and submit again. Formal modes record it as wrong.
@@ -415,7 +415,7 @@ public sealed class QuizViewModel : ObservableObject, IPage, IDisposable
             {
                 Mode = ModeName, Subject = Content.SubjectTitle(Subject), Score = score, Total = total,
                 DurationSeconds = (int)(DateTime.UtcNow - _started).TotalSeconds,
-                Passed = IsFormal || Mode == ExamMode.Challenge ? passed : false
+                Passed = (IsFormal || Mode == ExamMode.Challenge) && passed
             });
 
         MainViewModel.Current.Show(new QuizResultViewModel(this, score, total, passed, certificate, placementMsg, _review), "test");

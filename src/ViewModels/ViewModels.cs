@@ -23,7 +23,7 @@ public sealed class LessonViewModel : ObservableObject, IPage
     public Lesson Lesson { get; }
     public TrainingModule Module { get; }
     public System.Windows.Documents.FlowDocument Document { get; }
-    public System.Windows.FrameworkElement? Demo { get; }
+    public FrameworkElement? Demo { get; }
     public bool HasDemo => Demo != null;
     public Lesson? Prev { get; }
     public Lesson? Next { get; }
@@ -71,7 +71,7 @@ public sealed class LessonViewModel : ObservableObject, IPage
         {
             var header = new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run("Interactive demonstration"))
             {
-                FontSize = 20, FontWeight = System.Windows.FontWeights.SemiBold,
+                FontSize = 20, FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(0, 18, 0, 8)
             };
             header.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, "AccentBrush");
@@ -120,8 +120,8 @@ public sealed class LabViewModel : ObservableObject, IPage
         // Every selection change builds a new demo element. A null selection passes a null key.
         set { if (Set(ref _selected, value)) Demo = DemoFactory.Create(value?.Key); }
     }
-    private System.Windows.FrameworkElement? _demo;
-    public System.Windows.FrameworkElement? Demo
+    private FrameworkElement? _demo;
+    public FrameworkElement? Demo
     {
         get => _demo;
         private set => Set(ref _demo, value);
@@ -158,24 +158,18 @@ public sealed class SearchViewModel : ObservableObject, IPage
         Query = query.Trim();
         foreach (var l in Core.Content.AllLessons)
             if (Score(l.Title, l.Body, out var snip) > 0)
-            {
-                var lesson = l;
                 Results.Add(new SearchResult
                 {
                     Kind = "Lesson · " + Core.Content.ModuleById(l.ModuleId)?.Title, Title = l.Title, Snippet = snip,
-                    Open = () => MainViewModel.Current.Show(new LessonViewModel(lesson), "learn")
+                    Open = () => MainViewModel.Current.Show(new LessonViewModel(l), "learn")
                 });
-            }
         foreach (var r in Core.Content.Reference)
             if (Score(r.Title, r.Body, out var snip) > 0)
-            {
-                var entry = r;
                 Results.Add(new SearchResult
                 {
                     Kind = "Reference · " + r.Category, Title = r.Title, Snippet = snip,
-                    Open = () => { var tool = new ToolboxViewModel { Tab = 1 }; tool.SelectedEntry = entry; MainViewModel.Current.Show(tool, "toolbox"); }
+                    Open = () => { var tool = new ToolboxViewModel { Tab = 1 }; tool.SelectedEntry = r; MainViewModel.Current.Show(tool, "toolbox"); }
                 });
-            }
         // A case result opens the troubleshooting page but does not select that case.
         foreach (var c in Core.Content.Cases)
             if (Score(c.Title, c.Complaint, out var snip) > 0)
