@@ -1,13 +1,12 @@
-
 namespace BBTT.Services;
 
 /// <summary>One input row of a calculator. Choices, when set, list the selectable options.</summary>
 public sealed record CalcInput(string Key, string Label, string Default, string? Unit = null,
-                               string[]? choices = null, bool listInput = false)
+                               string[]? choices = null, bool isText = false)
 {
     public string[]? Choices { get; } = choices;
     /// <summary>A list of values typed into one field is the text kind.</summary>
-    public bool IsText { get; } = listInput;
+    public bool IsText { get; } = isText;
 }
 
 /// <summary>One displayed result row.</summary>

@@ -82,10 +82,10 @@ public static class Calculators
                 _ => [new("Power", F(c.Num("V")*c.Num("V")/c.Num("R"),"W")), new("Current", F(c.Num("V")/c.Num("R"),"A"))],
             }},
         new() { Name = "Series resistance", Category = "DC circuits", Formula = "R_T = R1 + R2 + …",
-            Inputs = [new("list","Resistor values (comma separated)","1k, 2.2k, 330","Ω",listInput:true)],
+            Inputs = [new("list","Resistor values (comma separated)","1k, 2.2k, 330","Ω",isText:true)],
             Compute = c => [new("Total resistance", F(c.List("list").Sum(),"Ω"))] },
         new() { Name = "Parallel resistance", Category = "DC circuits", Formula = "1/R_T = 1/R1 + 1/R2 + …",
-            Inputs = [new("list","Resistor values (comma separated)","1k, 1k, 2k","Ω",listInput:true)],
+            Inputs = [new("list","Resistor values (comma separated)","1k, 1k, 2k","Ω",isText:true)],
             Compute = c => [new("Equivalent resistance", Par(c.List("list")))] },
         new() { Name = "Voltage divider", Category = "DC circuits", Formula = "Vout = Vin × R2 / (R1 + R2)",
             Help = "Leave the load blank (or 0) for an unloaded divider.",
@@ -101,7 +101,7 @@ public static class Calculators
                 if (rl>0) outs.Add(new CalcOutput("Unloaded output (for comparison)", F(vin*r2/(r1+r2),"V")));
                 return outs; } },
         new() { Name = "Current divider", Category = "DC circuits", Formula = "I_n = I_T × R_eq / R_n",
-            Inputs = [new("it","Total current","10m","A"), new("list","Branch resistances","1k, 2k, 4k","Ω",listInput:true)],
+            Inputs = [new("it","Total current","10m","A"), new("list","Branch resistances","1k, 2k, 4k","Ω",isText:true)],
             Compute = c => { var rs=c.List("list"); double it=c.Num("it"); double req=1/rs.Sum(x=>1/x);
                 // With 10 mA into 1k, 2k and 4k, Req is 571.4 Ω, so the branches carry 5.71, 2.86
                 // and 1.43 mA. Prepend lists Req before the branches.
@@ -159,7 +159,7 @@ public static class Calculators
                 return [new("4-band (2 digits + multiplier)", $"{Bands(2)} – tolerance"),
                         new("5-band (3 digits + multiplier)", $"{Bands(3)} – tolerance")]; } },
         new() { Name = "SMD resistor code", Category = "Components", Help = "Three-digit (472), four-digit (4702), R-notation (4R7) or EIA-96 (01C).",
-            Inputs = [new("code","Marking","472",listInput:true)],
+            Inputs = [new("code","Marking","472",isText:true)],
             Compute = c => { string code=c.Str("code").Trim().ToUpperInvariant();
                 double v;
                 if (code.Length==3 && char.IsLetter(code[2]) && int.TryParse(code[..2], out int idx) && idx is>=1 and <=96)
@@ -177,7 +177,7 @@ public static class Calculators
                 return [new("Resistance", F(v,"Ω"))]; } },
         // ============================== capacitors ==============================
         new() { Name = "Capacitor code", Category = "Components", Help = "Three-digit code in picofarads, e.g. 104 = 10 × 10⁴ pF.",
-            Inputs = [new("code","Marking","104",listInput:true)],
+            Inputs = [new("code","Marking","104",isText:true)],
             Compute = c => { string code=new(c.Str("code").Trim().TakeWhile(char.IsDigit).ToArray());
                 if (code.Length<2) throw new FormatException("Enter a code such as 104 or 472.");
                 // Three digits are read as two digits × 10^third, so 104 → 10 × 10⁴ = 100 000 pF =
@@ -188,7 +188,7 @@ public static class Calculators
                         new("In nF", $"{pf/1000:#,0.###} nF"), new("In µF", $"{pf/1e6:0.######} µF")]; } },
         new() { Name = "Series / parallel capacitance", Category = "Components",
             Formula = "Parallel: C_T = C1 + C2 …   Series: 1/C_T = 1/C1 + 1/C2 …",
-            Inputs = [new("list","Capacitor values","10u, 22u, 47u","F",listInput:true)],
+            Inputs = [new("list","Capacitor values","10u, 22u, 47u","F",isText:true)],
             Compute = c => { var cs=c.List("list"); return [new("Parallel total", F(cs.Sum(),"F")), new("Series total", F(1/cs.Sum(x=>1/x),"F"))]; } },
         new() { Name = "RC time constant", Category = "AC & timing", Formula = "τ = R × C",
             Inputs = [new("r","Resistance","10k","Ω"), new("c","Capacitance","100u","F"), new("v","Source voltage","12","V")],
@@ -256,7 +256,7 @@ public static class Calculators
                 return [new("Peak", F(pk,"V")), new("Peak-to-peak", F(2*pk,"V")), new("RMS", F(pk/k,"V")),
                         new("Average (rectified)", F(c.Choice("shape")==0 ? pk*2/Math.PI : c.Choice("shape")==1 ? pk : pk/2,"V"))]; } },
         new() { Name = "Frequency ↔ period", Category = "AC & timing", Formula = "f = 1/T",
-            Inputs = [new("v","Frequency (Hz) or period (s)","60",listInput:true), new("is","The value is a","0",choices:["Frequency","Period"])],
+            Inputs = [new("v","Frequency (Hz) or period (s)","60",isText:true), new("is","The value is a","0",choices:["Frequency","Period"])],
             Compute = c => { double v=c.Num("v");
                 return c.Choice("is")==0 ? [new("Period", F(1/v,"s")), new("Angular frequency ω", $"{2*Math.PI*v:0.###} rad/s")]
                                          : [new("Frequency", F(1/v,"Hz"))]; } },
@@ -268,7 +268,7 @@ public static class Calculators
                 return [new("Average voltage", F(c.Num("v")*d,"V")), new("On time", F(period*d,"s")),
                         new("Off time", F(period*(1-d),"s")), new("Period", F(period,"s"))]; } },
         new() { Name = "Number conversion", Category = "Digital", Help = "Prefix hex with 0x and binary with 0b, or choose the base.",
-            Inputs = [new("n","Number","0x3F",listInput:true), new("base","Input base","0",choices:["Auto (0x / 0b prefixes)","Decimal","Hexadecimal","Binary"])],
+            Inputs = [new("n","Number","0x3F",isText:true), new("base","Input base","0",choices:["Auto (0x / 0b prefixes)","Decimal","Hexadecimal","Binary"])],
             Compute = c => { string t=c.Str("n").Trim().Replace("_","").Replace(" ","");
                 // An explicit base overrides prefix detection. In Auto mode an unprefixed value is
                 // read as decimal.
