@@ -36,7 +36,7 @@ public sealed class CalcContext
     /// does not hold one.</summary>
     public int Choice(string k) => int.TryParse(Str(k), out var v) ? v : 0;
 
-    /// <summary>A delimited list of numbers (stresses, strains in one field).</summary>
+    /// <summary>A delimited list of numbers (resistor values in one field).</summary>
     public List<double> List(string k) =>
         Str(k).Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries)
               .Select(s => Eng.TryParseAny(s, out var v) ? v : throw new FormatException($"Could not read “{s}”."))
@@ -50,7 +50,7 @@ public sealed class Calculator
     public required string Name { get; init; }
     public required string Category { get; init; }
     public string Help { get; init; }
-    public string Formula { get; init; } = "";  // e.g. "A_o = A_i · (F_o / F_i)²"
+    public string Formula { get; init; } = "";  // e.g. "V = I × R"
     /// <summary>
     /// Compute reads fields by these keys. A key not present reads as the empty string, so Num
     /// throws, NumOr returns its fallback, Choice gives 0 and List gives an empty list.
