@@ -5,7 +5,7 @@ public sealed record CalcInput(string Key, string Label, string Default, string?
                                string[]? choices = null, bool isText = false)
 {
     public string[]? Choices { get; } = choices;
-    /// <summary>A list of values typed into one field is the text kind.</summary>
+    /// <summary>A field typed as free text (a list of values, a code or a number) is the text kind.</summary>
     public bool IsText { get; } = isText;
 }
 
